@@ -582,10 +582,9 @@ namespace Swiss {
                     byte dwordret = ReadStruct(aSection, aKey, ref dwordval);
                     return (T)(object)dwordval;
                 case "Color":
-                    string ss = ReadString(aSection, aKey, aDefaultValue.ToString());
+                    string ss = ReadString(aSection, aKey, ((System.Drawing.Color)(object)aDefaultValue).Name);
                     // Color.FromName gives an unknown color with that name when the string matches
-                    // no known color. Colors that Write<T> stored as "Color [Name]" come back
-                    // through this path.
+                    // no known color. Write<T> stores the color's name.
                     return (T)(object)System.Drawing.Color.FromName(ss);
                 default:
                     Debug.WriteLine(String.Format("Unsupported Type '{0}' for 'Read<T>'", myType.Name));
@@ -736,8 +735,8 @@ namespace Swiss {
             int Count = ReadInteger(aSection, string.Format("{0}.Count", aKey), 0);
             for (int i = 1; i <= Count; i++) {
                 T key = Read<T>(aSection, string.Format("{0}_{1:000}.Key", aKey, i), default(T));
-                // Calls ToString on default(U), which throws when U is a reference type.
-                U value = aParse(ReadString(aSection, string.Format("{0}_{1:000}.Value", aKey, i), default(U).ToString()));
+                // A reference type has no default(U) to call ToString on, so it gets an empty string.
+                U value = aParse(ReadString(aSection, string.Format("{0}_{1:000}.Value", aKey, i), default(U) == null ? string.Empty : default(U).ToString()));
                 result.Add(key, value);
             }
             return result;
@@ -1177,7 +1176,7 @@ namespace Swiss {
                     WriteStruct(aSection, aKey, (uint[])(object)aValue, aComment);
                 break;
                 case "Color":
-                    WriteString(aSection, aKey, ((System.Drawing.Color)(object)aValue).ToString(), aComment);
+                    WriteString(aSection, aKey, ((System.Drawing.Color)(object)aValue).Name, aComment);
                 break;
                 default:
                     Debug.WriteLine(String.Format("Unsupported Type '{0}' for 'Write<T>'", myType.Name));

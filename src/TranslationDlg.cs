@@ -256,10 +256,13 @@ namespace Swiss
 
         private void TranslationDlg_Shown(object sender, EventArgs e)
         {
-            // The editor is parented to the list view, so its Location is in list-view client
-            // coordinates, and column lefts are summed from 0.
-            textBox.Parent = TranslationView;
+            // The editor is parented to the form in front of the list view, as Mono draws a list
+            // view's own parts over its children. Column lefts are summed from 0 in list-view
+            // client coordinates and then mapped to the form.
+            textBox.Parent = this;
+            textBox.BringToFront();
 
+            textBox.PreviewKeyDown += new PreviewKeyDownEventHandler(textBox_PreviewKeyDown);
             textBox.KeyPress += new KeyPressEventHandler(textBox_KeyPress);
             textBox.LostFocus += new EventHandler(textBox_Leave);
         }
@@ -281,7 +284,7 @@ namespace Swiss
                 }
 
                 textBox.Size = new Size(Right - Left, lvi.Bounds.Bottom - lvi.Bounds.Top);
-                textBox.Location = new Point(Left, lvi.Bounds.Y);
+                textBox.Location = PointToClient(((ListView)sender).PointToScreen(new Point(Left, lvi.Bounds.Y)));
                 textBox.Tag = lvi.SubItems[2];
                 textBox.Text = lvi.SubItems[2].Text;
                 textBox.Show();
@@ -329,7 +332,7 @@ namespace Swiss
             if (Columnpos == 2)
             {
                 textBox.Size = new Size(colRight - colLeft, lvi.Bounds.Bottom - lvi.Bounds.Top);
-                textBox.Location = new Point(colLeft, lvi.Bounds.Y);
+                textBox.Location = PointToClient(((ListView)sender).PointToScreen(new Point(colLeft, lvi.Bounds.Y)));
                 textBox.Tag = lvi.SubItems[Columnpos];
                 textBox.Text = lvi.SubItems[Columnpos].Text;
                 textBox.Show();
@@ -392,6 +395,14 @@ namespace Swiss
 
         #region textBox_Events
         private TextBox textBox;
+
+        /// <summary>
+        /// Enter and Escape go to the editor, not to the dialog's OK and Cancel buttons.
+        /// </summary>
+        private void textBox_PreviewKeyDown(object sender, PreviewKeyDownEventArgs e)
+        {
+            e.IsInputKey = e.KeyCode == Keys.Enter || e.KeyCode == Keys.Escape;
+        }
 
         private void textBox_KeyPress(object sender, KeyPressEventArgs e)
         {
@@ -1022,7 +1033,7 @@ namespace Swiss
 
         private void CheckItem(ListViewItem lvi)
         {
-            if (Regex.Match(lvi.SubItems[2].Text, @"{(\d)}").Groups.Count == Regex.Match(lvi.SubItems[1].Text, @"{(\d)}").Groups.Count)
+            if (Regex.Matches(lvi.SubItems[2].Text, @"{(\d)}").Count == Regex.Matches(lvi.SubItems[1].Text, @"{(\d)}").Count)
             {
                 lvi.BackColor = SystemColors.Window;
             }
