@@ -158,11 +158,15 @@ namespace Swiss {
 
         #region ICustomTypeDescriptor
 
+        /// <summary>
+        /// One property per spec with a name; a spec without one, such as an ini comment line, is
+        /// no row.
+        /// </summary>
         public PropertyDescriptorCollection GetProperties(Attribute[] attributes) {
-            PropertyDescriptor[] descriptors = new PropertyDescriptor[Properties.Count];
-            for (int i = 0; i < Properties.Count; i++)
-                descriptors[i] = new PropertySpecDescriptor(this, Properties[i]);
-            return new PropertyDescriptorCollection(descriptors);
+            List<PropertyDescriptor> descriptors = new List<PropertyDescriptor>();
+            foreach (PropertySpec spec in Properties)
+                if (!string.IsNullOrEmpty(spec.Name)) descriptors.Add(new PropertySpecDescriptor(this, spec));
+            return new PropertyDescriptorCollection(descriptors.ToArray());
         }
 
         public PropertyDescriptorCollection GetProperties() {

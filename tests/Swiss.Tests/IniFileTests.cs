@@ -221,7 +221,7 @@ namespace Swiss.Tests {
 
         [Fact]
         public void BagEditInAPropertyGridSavesTheFile() {
-            string path = NewFile("[A]\nName=x ;the name\n[B]\nName=y\n");
+            string path = NewFile("[A]\nName=x ;the name\n;a note\n[B]\nName=y\n");
             IniFile ini = new IniFile(path);
             PropertyTable bag = ini.Bag;
             PropertyDescriptorCollection rows = TypeDescriptor.GetProperties(bag);
