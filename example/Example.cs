@@ -34,7 +34,6 @@ namespace Swiss
                 Ini.WriteString("General", "UserName", Environment.UserName, "Shown to other users");
                 Ini.WriteInteger("General", "StartCount", 0);
                 Ini.WriteBool("Window", "Maximized", false, "Start maximized");
-                Ini.UpdateFile();
             }
             Ini.WriteInteger("General", "StartCount", Ini.ReadInteger("General", "StartCount", 0) + 1);
             Ini.UpdateFile();
