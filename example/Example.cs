@@ -38,6 +38,7 @@ namespace Swiss
             Ini.WriteInteger("General", "StartCount", Ini.ReadInteger("General", "StartCount", 0) + 1);
             Ini.UpdateFile();
 
+            System.IO.Directory.CreateDirectory(TranslationDlg.ResourcePath);
             TranslationDlg.InitialTranslation(Strings);
             TranslationDlg.UseLanguage = Ini.ReadString("General", "Language", "");
             if (!string.IsNullOrEmpty(TranslationDlg.UseLanguage))
