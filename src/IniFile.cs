@@ -317,7 +317,7 @@ namespace Swiss {
                     // Without a product name, the last folder of the executable path is used, with
                     // any extension stripped.
                     string[] paths = AppDir.Split(Path.DirectorySeparatorChar);
-                    temp = Path.ChangeExtension(paths[paths.Length - 1], "");
+                    temp = Path.ChangeExtension(paths[paths.Length - 1], null);
                 } else {
                     temp = Application.ProductName;
                 }
@@ -506,6 +506,7 @@ namespace Swiss {
             // visited.
             for (int i = Count - 1; i >= 0; i--) {
                 if (this[i].Section.Equals(aSection, StringComparison.OrdinalIgnoreCase)) {
+                    fDirty = true;
                     RemoveAt(i);
                 }
             }
@@ -947,7 +948,7 @@ namespace Swiss {
             StringCollection result = new StringCollection();
 
             foreach (IniFileLine line in this)
-                if (line.Section.Equals(aSection) && line.Value.Trim().Length != 0)
+                if (line.Section.Equals(aSection) && !string.IsNullOrWhiteSpace(line.Value))
                     result.Add(line.Value);
 
             return result;
@@ -1056,13 +1057,13 @@ namespace Swiss {
         /// </summary>
         [IsTested]
         public void Rename(string aFileName) {
-            // The old file is deleted only after the new file has been written. When both names
-            // resolve to the same path, the file just written is deleted.
+            // The old file is deleted only after the new file has been written, and not when both
+            // names resolve to the same path.
             string temp = FileName;
             SaveToFile(aFileName);
             // temp can be null when the file was never loaded or saved. File.Exists returns false
             // for null, so nothing is deleted in that case.
-            if (File.Exists(temp)) File.Delete(temp);
+            if (File.Exists(temp) && !temp.Equals(FileName, StringComparison.OrdinalIgnoreCase)) File.Delete(temp);
         }
 
         /// <summary>
@@ -1409,6 +1410,7 @@ namespace Swiss {
                     }
                 }
             }
+            if (aComment != null) aComment = aComment.Replace("\r", @"\r").Replace("\n", @"\n").Replace("\t", @"\t");
             if (sectionStartIndex == -1) {
                 Add(new IniFileLine(aSection, aKey, aValue, aComment));
             } else {
@@ -1706,10 +1708,7 @@ namespace Swiss {
                         if (line.Value.Length != 0) {
                             sw.WriteLine(";Value only Line with Comment: '{0}' ;{1}", line.Value, line.Comment);
                         } else {
-                            // Pads a comment so the ';' lines up near column CommentPadding. For
-                            // example, with padding 72 and a 10-character key, 60 spaces are
-                            // written.
-                            sw.WriteLine("{0}{1}{2};{3}", line.Key, RawSections.Contains(line.Section) ? " " : "=", " ".PadRight(Math.Max(CommentPadding - line.Key.Length - 2, 0)), line.Comment);
+                            sw.WriteLine(";{0}", line.Comment);
                         }
                     } else {
                         if (!string.IsNullOrWhiteSpace(line.Value)) {
@@ -1734,10 +1733,11 @@ namespace Swiss {
         /// </summary>
         private static bool _GetPublicInstall() {
             RegistryKey Guids = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData", false);
-            // AppExe is a bare file name, so it is resolved against the current directory and not
-            // the executable's own folder.
-            if (File.Exists(AppExe)) {
-                FileVersionInfo FileInfo = FileVersionInfo.GetVersionInfo(AppExe);
+            // AppExe is a bare file name, so it is looked up in the executable's own folder.
+            string ExePath = Path.Combine(AppDir, AppExe);
+            using (Guids)
+            if (File.Exists(ExePath)) {
+                FileVersionInfo FileInfo = FileVersionInfo.GetVersionInfo(ExePath);
                 Guid ApplicationGuid = _Md5Guid(String.Format("{0}.{1}.{2}", FileInfo.ProductMajorPart, FileInfo.ProductMinorPart, FileInfo.ProductBuildPart));
                 string SearchGuid = "{" + String.Format("{0}", ApplicationGuid.ToString().ToUpper()) + "}";
                 string ProductName = FileInfo.ProductName;
@@ -1745,10 +1745,10 @@ namespace Swiss {
                 Debug.Print("Searching for Install Guid: {0} ({1} v{2})", SearchGuid, ProductName, DisplayVersion);
                 if (Guids != null) {
                     foreach (string Guid in Guids.GetSubKeyNames()) {
-                        RegistryKey SubKey = Guids.OpenSubKey(String.Format(@"{0}\Products", Guid), false);
+                        using (RegistryKey SubKey = Guids.OpenSubKey(String.Format(@"{0}\Products", Guid), false))
                         if (SubKey != null) {
                             foreach (string Product in SubKey.GetSubKeyNames()) {
-                                RegistryKey InstallKey = SubKey.OpenSubKey(String.Format(@"{0}\InstallProperties", Product), false);
+                                using (RegistryKey InstallKey = SubKey.OpenSubKey(String.Format(@"{0}\InstallProperties", Product), false))
                                 if (InstallKey != null) {
                                     if (InstallKey.GetValue("DisplayName") != null && InstallKey.GetValue("UninstallString") != null) {
                                         if (InstallKey.GetValue("UninstallString").ToString().Contains(SearchGuid) && ProductName.Equals(InstallKey.GetValue("DisplayName")) && DisplayVersion.Equals(InstallKey.GetValue("DisplayVersion"))) {

@@ -407,7 +407,7 @@ namespace Swiss
         private void textBox_KeyPress(object sender, KeyPressEventArgs e)
         {
             // 13 is Enter and commits the edit; 27 is Escape and discards it.
-            switch ((byte)e.KeyChar)
+            switch ((int)e.KeyChar)
             {
                 case 13: 
                     if (textBox.Tag != null)
@@ -517,7 +517,7 @@ namespace Swiss
                 if (string.IsNullOrEmpty(AppDataFilename))
                 {
                     string[] e = r.Split(Path.DirectorySeparatorChar);
-                    AppDataFilename = Path.ChangeExtension(e[e.Length - 1], "");
+                    AppDataFilename = Path.ChangeExtension(e[e.Length - 1], null);
                 }
                 return Path.Combine(AppDataFolder, AppDataFilename);
             }
@@ -666,6 +666,7 @@ namespace Swiss
                     string Key = (string)enumerator.Key;
                     f.TranslateMember(Key, (string)enumerator.Value);
                 }
+                reader.Close();
             }
             else
             {

@@ -34,6 +34,7 @@ namespace Swiss.Tests {
                 Assert.False(ini.Dirty);
                 ini.Rename(renamed);
                 Assert.Equal(renamed, ini.FileName);
+                ini.Rename(renamed);
             }
             Assert.False(File.Exists(path));
 
@@ -73,6 +74,7 @@ namespace Swiss.Tests {
             Assert.Equal("http://host/a;b", ini.ReadString("Url", "Link", ""));
             Assert.Equal(new[] { "alpha" }, ReadKeys(ini, "Raw"));
             Assert.StartsWith("[Raw]" + Environment.NewLine + "alpha" + Environment.NewLine, ini.Text);
+            Assert.Empty(ini.ReadSectionValues("Raw"));
 
             ini.IgnoreComment = false;
             ini.Text = "[Url]\nLink=http://host/a;b\n";

@@ -134,9 +134,12 @@ namespace Swiss.Tests
             Changed.Title = "Not from the file";
             string Original = null;
             bool Open = false;
+            bool Accented = false;
             bool Result = Run(Changed, "de-DE", delegate (TranslationDlg Dlg)
             {
                 Original = Find<ListView>(Dlg, "TranslationView").Items[0].SubItems[1].Text;
+                Edit(Dlg, 0, true, "Einstellungen", (Keys)'\u010D');
+                Accented = Dlg.Controls.OfType<TextBox>().Single().Visible;
                 Edit(Dlg, 0, true, "Einstellungen", Keys.Enter);
                 Edit(Dlg, 1, false, "Verworfen", Keys.Escape);
                 Open = Dlg.Visible;
@@ -145,11 +148,13 @@ namespace Swiss.Tests
 
             Assert.True(Result);
             Assert.True(Open);
+            Assert.True(Accented);
             Assert.Equal("Settings", Original);
             Texts Saved = new Texts();
             Assert.True(TranslationDlg.Translate("de-DE", Saved));
             Assert.Equal("Einstellungen", Saved.Title);
             Assert.Equal("", Saved.Saved);
+            Assert.True(Run(Saved, "de-DE", Dlg => Find<Button>(Dlg, "OKBtn").PerformClick()));
         }
 
         [Fact]
