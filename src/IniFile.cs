@@ -572,15 +572,15 @@ namespace Swiss {
                     byte[] bytval = (byte[])(object)aDefaultValue;
                     // The returned checksum is dropped. The array passed in as the default is
                     // filled in place and returned.
-                    byte bytret = ReadStruct(aSection, aKey, ref bytval);
+                    ReadStruct(aSection, aKey, ref bytval);
                     return (T)(object)bytval;
                 case "UInt16[]":
                     ushort[] wordval = (ushort[])(object)aDefaultValue;
-                    byte wordret = ReadStruct(aSection, aKey, ref wordval);
+                    ReadStruct(aSection, aKey, ref wordval);
                     return (T)(object)wordval;
                 case "UInt32[]":
                     uint[] dwordval = (uint[])(object)aDefaultValue;
-                    byte dwordret = ReadStruct(aSection, aKey, ref dwordval);
+                    ReadStruct(aSection, aKey, ref dwordval);
                     return (T)(object)dwordval;
                 case "Color":
                     string ss = ReadString(aSection, aKey, ((System.Drawing.Color)(object)aDefaultValue).Name);
@@ -779,8 +779,7 @@ namespace Swiss {
         /// <param name="aDefaultValue">Value to return if such a key does not exist</param>
         [IsTested]
         public T ReadEnum<T>(string aSection, string aKey, Enum aDefaultValue) {
-            T retVal;
-            retVal = default(T);
+            T retVal = default(T);
             string temp = aDefaultValue.ToString();
             if (ValueExists(aSection, aKey))
                 temp = ReadString(aSection, aKey, temp);
@@ -879,15 +878,15 @@ namespace Swiss {
                         return ReadDateTime(aSection, aKey, (DateTime)aDefaultValue);
                 case "Byte[]":
                     byte[] bytval = (byte[])aDefaultValue;
-                    byte bytret = ReadStruct(aSection, aKey, ref bytval);
+                    ReadStruct(aSection, aKey, ref bytval);
                     return bytval;
                 case "UInt16[]":
                     ushort[] wordval = (ushort[])aDefaultValue;
-                    byte wordret = ReadStruct(aSection, aKey, ref wordval);
+                    ReadStruct(aSection, aKey, ref wordval);
                     return wordval;
                 case "UInt32[]":
                     uint[] dwordval = (uint[])aDefaultValue;
-                    byte dwordret = ReadStruct(aSection, aKey, ref dwordval);
+                    ReadStruct(aSection, aKey, ref dwordval);
                     return dwordval;
                 default:
                     Debug.WriteLine(String.Format("Unsupported Type '{0}' for 'Read<T>'", theType.Name));
@@ -1567,11 +1566,11 @@ namespace Swiss {
         /// ^ 255 = 252, then 252 + 1 = 253. An odd last character is ignored.
         /// </summary>
         private byte CalcCheckSum(string aValue) {
-            int TwoSize = 2;
+            int ByteSize = 2;
             byte temp = 0;
-            for (int i = 0; i < aValue.Length / TwoSize; i++) {
+            for (int i = 0; i < aValue.Length / ByteSize; i++) {
                 // The byte addition wraps modulo 256.
-                temp += Convert.ToByte(aValue.Substring(i * TwoSize, TwoSize), 16);
+                temp += Convert.ToByte(aValue.Substring(i * ByteSize, ByteSize), 16);
             }
             temp ^= 255;
             temp += 1;
@@ -1806,7 +1805,7 @@ namespace Swiss {
                             // This tests the whole input text, not the single line. Since the
                             // input is not blank here, the branch below is the one that runs.
                             if (String.IsNullOrWhiteSpace(value)) {
-                                Add(new IniFileLine(currentSection, tempKey, (string)null, tempComment));
+                                Add(new IniFileLine(currentSection, tempKey, null, tempComment));
                             } else {
                                 Add(new IniFileLine(currentSection, tempKey, tempValue, tempComment));
                             }
@@ -1814,7 +1813,7 @@ namespace Swiss {
                             // A line without '=' is kept as a key with a null value, as used by
                             // RawSections. _GetText then writes the key with no '=' when its
                             // section is listed in RawSections.
-                            Add(new IniFileLine(currentSection, tempLine, (string)null, tempComment));
+                            Add(new IniFileLine(currentSection, tempLine, null, tempComment));
                         }
 
                     }
