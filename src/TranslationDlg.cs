@@ -304,7 +304,6 @@ namespace Swiss
             // With widths 60, 190 and 143 and X = 300, the loop ends with Left 250 and colRight
             // 393, and the check after the loop picks column 2. A click exactly on a border finds
             // no column and does nothing.
-            int col = X;
             int colLeft;
             int Left = 0;
             int colRight = ((ListView)sender).Columns[0].Width;
@@ -312,7 +311,7 @@ namespace Swiss
 
             for (int i = 1; i < ((ListView)sender).Columns.Count; i++)
             {
-                if (col > Left && col < colRight)
+                if (X > Left && X < colRight)
                 {
                     Columnpos = i - 1;
                     break;
@@ -321,7 +320,7 @@ namespace Swiss
                 colRight = colRight + ((ListView)sender).Columns[i].Width;
             }
 
-            if (Columnpos == -1 && col > Left && col < colRight)
+            if (Columnpos == -1 && X > Left && X < colRight)
             {
                 Columnpos = ((ListView)sender).Columns.Count - 1;
             }
@@ -406,10 +405,10 @@ namespace Swiss
 
         private void textBox_KeyPress(object sender, KeyPressEventArgs e)
         {
-            // 13 is Enter and commits the edit; 27 is Escape and discards it.
-            switch ((int)e.KeyChar)
+            // Enter commits the edit; Escape discards it.
+            switch ((Keys)e.KeyChar)
             {
-                case 13: 
+                case Keys.Enter: 
                     if (textBox.Tag != null)
                     {
                         ((ListViewItem.ListViewSubItem)textBox.Tag).Text = textBox.Text;
@@ -420,7 +419,7 @@ namespace Swiss
                     }
                     textBox.Hide();
                     break;
-                case 27: 
+                case Keys.Escape: 
                     textBox.Tag = null;
                     textBox.Hide();
                     break;
@@ -762,8 +761,7 @@ namespace Swiss
             strm.Seek(0L, SeekOrigin.Begin);
             
             StreamReader reader = new StreamReader(strm, encoding);
-            string str2 = reader.ReadToEnd();
-            return str2;
+            return reader.ReadToEnd();
         }
 
         #endregion
@@ -968,12 +966,12 @@ namespace Swiss
                 for (Match m = e.Match(page); m.Success; m = m.NextMatch())
                 {
                     string tag = m.Groups["lang"].Value + m.Groups["langsuffix"].Value;
-                    string langname = (string.IsNullOrEmpty(m.Groups["namesuffix"].Value)) ? "" : " " + m.Groups["namesuffix"].Value;
-                    string name = m.Groups["name"].Value + langname;
+                    string namesuffix = (string.IsNullOrEmpty(m.Groups["namesuffix"].Value)) ? "" : " " + m.Groups["namesuffix"].Value;
+                    string name = m.Groups["name"].Value + namesuffix;
                     System.Diagnostics.Debug.WriteLine( tag + " = " + name);
                     if (!GoogleTranslations.ContainsKey(tag))
                     {
-                        GoogleTranslations.Add(m.Groups["lang"].Value + m.Groups["langsuffix"].Value, m.Groups["name"].Value + langname);
+                        GoogleTranslations.Add(tag, name);
                     }
                 }
             }
