@@ -1384,6 +1384,8 @@ namespace Swiss {
             // Otherwise it inserts the key right after the last line seen for that section, so new
             // keys stay grouped with their section and do not start a second header. If the
             // section does not exist yet, the line is appended at the end.
+            //store as a single line using special character
+            if (aComment != null) aComment = aComment.Replace("\r", @"\r").Replace("\n", @"\n").Replace("\t", @"\t");
             int sectionStartIndex = -1;
             foreach (IniFileLine line in this) {
                 if (line.Section.Equals(aSection, StringComparison.OrdinalIgnoreCase)) {
@@ -1398,9 +1400,7 @@ namespace Swiss {
                         if (aComment == null) {
                             line.Comment = string.Empty;
                         } else {
-                            //store as a single line using special character
-                            string tempComment = aComment.Replace("\r", @"\r").Replace("\n", @"\n").Replace("\t", @"\t");
-                            if (!string.IsNullOrWhiteSpace(tempComment)) { line.Comment = tempComment; }
+                            if (!string.IsNullOrWhiteSpace(aComment)) { line.Comment = aComment; }
                         }
                         // The update-in-place path sets fDirty here. Add and Insert set it for new
                         // lines.
@@ -1409,7 +1409,6 @@ namespace Swiss {
                     }
                 }
             }
-            if (aComment != null) aComment = aComment.Replace("\r", @"\r").Replace("\n", @"\n").Replace("\t", @"\t");
             if (sectionStartIndex == -1) {
                 Add(new IniFileLine(aSection, aKey, aValue, aComment));
             } else {
